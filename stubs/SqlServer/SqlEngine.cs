@@ -1,6 +1,6 @@
-// Stand-in for Microsoft SQL Server's query engine: in-memory tables, and only the T-SQL that
-// LobStream sends plus the setup statements (create table, insert with parameters). Anything else
-// is refused with an error that names the statement.
+// Stand-in for the query engines of Microsoft SQL Server and of Access (behind OLE DB): in-memory
+// tables, and only the SQL that LobStream sends in each dialect plus the setup statements (create
+// table, insert with parameters). Anything else is refused with an error that names the statement.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -12,7 +12,7 @@ namespace SqlServerStandIn
 	/// <summary>
 	/// One result set of one column: a count (int) or binary values.
 	/// </summary>
-	public class ResultSet
+	internal class ResultSet
 	{
 		public string ColumnName { get; set; }
 		public bool IsInt { get; set; }
@@ -23,32 +23,49 @@ namespace SqlServerStandIn
 	/// Runs the statements of a batch in turn over the tables it holds. Variables hold the
 	/// parameters sent with the batch and receive what the batch assigns.
 	/// </summary>
-	public class SqlEngine
+	internal class SqlEngine
 	{
 		private const string Name = @"\[?(?<{0}>\w+)\]?";
-		private const string Where = @"\s+where\s+cast\(\s*\[?(?<key>\w+)\]?\s+as\s+varchar\(50\)\s*\)\s*=\s*cast\(\s*(?<id>@\w+)\s+as\s+varchar\(50\)\s*\)";
+		private const string SqlServerWhere = @"\s+where\s+cast\(\s*\[?(?<key>\w+)\]?\s+as\s+varchar\(50\)\s*\)\s*=\s*cast\(\s*(?<id>@\w+)\s+as\s+varchar\(50\)\s*\)";
+		private const string AccessWhere = @"\s+where\s+cstr\(\s*\[?(?<key>\w+)\]?\s*\)\s*=\s*cstr\(\s*(?<id>@\w+)\s*\)";
+		private const string Where = "WHERE";
 		private static readonly string FromWhere = @"\s+from\s+" + N("table") + Where;
-		private static readonly (string Kind, Regex Pattern)[] Statements =
+		private static readonly string[] AccessStatements = { "count", "select", "update", "concatenate", "create", "insert" };
+		private static readonly (string Kind, string Pattern)[] Statements =
 		{
-			("declare", P(@"declare\s+(?<var>@\w+)\s+\w+")),
-			("if", P(@"if\s*\(\s*(?<var>@\w+)\s*=\s*(?<number>\d+)\s*\)")),
-			("count", P(@"select\s+count\(\s*" + N("column") + @"\s*\)" + FromWhere)),
-			("substring", P(@"select\s+substring\(\s*" + N("lob") + @"\s*,\s*(?<start>@\w+)\s*,\s*(?<length>@\w+)\s*\)" + FromWhere)),
-			("datalength", P(@"select\s+(?<var>@\w+)\s*=\s*datalength\(\s*" + N("lob") + @"\s*\)" + FromWhere)),
-			("textvalid", P(@"select\s+(?<var>@\w+)\s*=\s*textvalid\(\s*'" + N("pointerTable") + @"\." + N("pointerLob") + @"'\s*,\s*textptr\(\s*" + N("lob") + @"\s*\)\s*\)" + FromWhere)),
-			("textptr", P(@"select\s+(?<var>@\w+)\s*=\s*textptr\(\s*" + N("lob") + @"\s*\)" + FromWhere)),
-			("select", P(@"select\s+" + N("lob") + FromWhere)),
-			("update", P(@"update\s+" + N("table") + @"\s+set\s+" + N("lob") + @"\s*=\s*(?<value>@\w+|null)" + Where)),
-			("append", P(@"update\s+" + N("table") + @"\s+set\s+" + N("lob") + @"\s*\.write\(\s*(?<value>@\w+)\s*,\s*null\s*,\s*null\s*\)" + Where)),
-			("readtext", P(@"readtext\s+" + N("table") + @"\." + N("lob") + @"\s+(?<pointer>@\w+)\s+(?<offset>@\w+)\s+(?<size>@\w+)")),
-			("writetext", P(@"writetext\s+" + N("table") + @"\." + N("lob") + @"\s+(?<pointer>@\w+)\s+with\s+log\s+(?<value>@\w+)")),
-			("updatetext", P(@"updatetext\s+" + N("table") + @"\." + N("lob") + @"\s+(?<pointer>@\w+)\s+null\s+null\s+with\s+log\s+(?<value>@\w+)")),
-			("create", P(@"create\s+table\s+" + N("table") + @"\s*\((?<columns>.*)\)")),
-			("insert", P(@"insert\s+into\s+" + N("table") + @"\s*\((?<columns>[^)]*)\)\s*values\s*\((?<values>[^)]*)\)")),
+			("declare", @"declare\s+(?<var>@\w+)\s+\w+"),
+			("if", @"if\s*\(\s*(?<var>@\w+)\s*=\s*(?<number>\d+)\s*\)"),
+			("count", @"select\s+count\(\s*" + N("column") + @"\s*\)" + FromWhere),
+			("substring", @"select\s+substring\(\s*" + N("lob") + @"\s*,\s*(?<start>@\w+)\s*,\s*(?<length>@\w+)\s*\)" + FromWhere),
+			("datalength", @"select\s+(?<var>@\w+)\s*=\s*datalength\(\s*" + N("lob") + @"\s*\)" + FromWhere),
+			("textvalid", @"select\s+(?<var>@\w+)\s*=\s*textvalid\(\s*'" + N("pointerTable") + @"\." + N("pointerLob") + @"'\s*,\s*textptr\(\s*" + N("lob") + @"\s*\)\s*\)" + FromWhere),
+			("textptr", @"select\s+(?<var>@\w+)\s*=\s*textptr\(\s*" + N("lob") + @"\s*\)" + FromWhere),
+			("select", @"select\s+" + N("lob") + FromWhere),
+			("update", @"update\s+" + N("table") + @"\s+set\s+" + N("lob") + @"\s*=\s*(?<value>@\w+|null)" + Where),
+			("append", @"update\s+" + N("table") + @"\s+set\s+" + N("lob") + @"\s*\.write\(\s*(?<value>@\w+)\s*,\s*null\s*,\s*null\s*\)" + Where),
+			("readtext", @"readtext\s+" + N("table") + @"\." + N("lob") + @"\s+(?<pointer>@\w+)\s+(?<offset>@\w+)\s+(?<size>@\w+)"),
+			("writetext", @"writetext\s+" + N("table") + @"\." + N("lob") + @"\s+(?<pointer>@\w+)\s+with\s+log\s+(?<value>@\w+)"),
+			("updatetext", @"updatetext\s+" + N("table") + @"\." + N("lob") + @"\s+(?<pointer>@\w+)\s+null\s+null\s+with\s+log\s+(?<value>@\w+)"),
+			("concatenate", @"update\s+" + N("table") + @"\s+set\s+" + N("lob") + @"\s*=\s*\(\s*\[?\k<lob>\]?\s*&\s*(?<value>@\w+)\s*\)" + Where),
+			("create", @"create\s+table\s+" + N("table") + @"\s*\((?<columns>.*)\)"),
+			("insert", @"insert\s+into\s+" + N("table") + @"\s*\((?<columns>[^)]*)\)\s*values\s*\((?<values>[^)]*)\)"),
 		};
 
+		private readonly (string Kind, Regex Pattern)[] _statements;
+		private readonly int _keyLength;
 		private readonly Dictionary<string, Table> _tables = new Dictionary<string, Table>(StringComparer.OrdinalIgnoreCase);
 		private long _lastRowId = 0;
+
+		/// <summary>
+		/// Takes Access SQL when access is true, else T-SQL. Access compares keys as whole text,
+		/// T-SQL as text cut to 50 characters.
+		/// </summary>
+		public SqlEngine(bool access)
+		{
+			string where = access ? AccessWhere : SqlServerWhere;
+			this._statements = Statements.Where(s => access ? AccessStatements.Contains(s.Kind) : s.Kind != "concatenate").Select(s => (s.Kind, P(s.Pattern.Replace(Where, where)))).ToArray();
+			this._keyLength = access ? int.MaxValue : 50;
+		}
 
 		/// <summary>
 		/// Runs the batch. An error stops it and is thrown with its message.
@@ -61,10 +78,10 @@ namespace SqlServerStandIn
 
 			while (sql.Substring(at).Trim().Length > 0)
 			{
-				(string kind, Match match) = Statements.Select(s => (s.Kind, s.Pattern.Match(sql, at))).FirstOrDefault(s => s.Item2.Success);
+				(string kind, Match match) = this._statements.Select(s => (s.Kind, s.Pattern.Match(sql, at))).FirstOrDefault(s => s.Item2.Success);
 				if (kind == null)
 				{
-					throw new InvalidOperationException("The SQL Server stand-in does not support this statement: " + sql);
+					throw new InvalidOperationException("The stand-in does not support this statement: " + sql);
 				}
 				at += match.Length;
 				// The statement after a false IF is skipped.
@@ -160,6 +177,10 @@ namespace SqlServerStandIn
 					}
 					rows.ForEach(r => r.Values[lob] = Binary(r.Values[lob]).Concat(Binary(value("value"))).ToArray());
 					break;
+				case "concatenate":
+					// As in Access, Null & x is x.
+					rows.ForEach(r => r.Values[lob] = r.Values[lob] == null ? Binary(value("value")) : Binary(r.Values[lob]).Concat(Binary(value("value")) ?? new byte[0]).ToArray());
+					break;
 			}
 
 			return false;
@@ -205,13 +226,13 @@ namespace SqlServerStandIn
 		}
 
 		/// <summary>
-		/// Rows whose key, as text cut to 50 characters, equals the value's text cut the same way.
+		/// Rows whose key, as text, equals the value's text, both cut to the dialect's key length.
 		/// </summary>
 		private List<Row> Matching(Table table, string keyColumn, object id)
 		{
 			int key = table.Column(keyColumn);
 
-			return table.Rows.Where(r => r.Values[key] != null && id != null && Varchar50(r.Values[key]) == Varchar50(id)).ToList();
+			return table.Rows.Where(r => r.Values[key] != null && id != null && this.Key(r.Values[key]) == this.Key(id)).ToList();
 		}
 
 		/// <summary>
@@ -232,11 +253,11 @@ namespace SqlServerStandIn
 			return row.HasPointer[lob] ? BitConverter.GetBytes(row.Id).Concat(BitConverter.GetBytes(lob)).Concat(new byte[4]).ToArray() : null;
 		}
 
-		private static string Varchar50(object value)
+		private string Key(object value)
 		{
 			string text = Convert.ToString(value, CultureInfo.InvariantCulture);
 
-			return text.Length > 50 ? text.Substring(0, 50) : text;
+			return text.Length > this._keyLength ? text.Substring(0, this._keyLength) : text;
 		}
 
 		private static byte[] Binary(object value)

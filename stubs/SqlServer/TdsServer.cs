@@ -20,7 +20,7 @@ namespace SqlServerStandIn
 	{
 		private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 		private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
-		private readonly SqlEngine _engine = new SqlEngine();
+		private readonly SqlEngine _engine = new SqlEngine(false);
 
 		public TdsServer()
 		{

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.OleDb;
 using System.Data.SqlClient;
 using System.Threading;
 
@@ -11,13 +12,12 @@ namespace LobStream.Tests
 	/// </summary>
 	internal static class Databases
 	{
-		public const int Missing = 999;
 		private static readonly SqlServerStandIn.TdsServer Server = new SqlServerStandIn.TdsServer();
 		private static int _tables = 0;
 
 		public static string ConnectionString(LobDataType lobDataType)
 		{
-			return Server.ConnectionString;
+			return lobDataType == LobDataType.AccessBinaryFromImage ? "Provider=Microsoft.Jet.OLEDB.4.0;Data Source=tests.mdb" : Server.ConnectionString;
 		}
 
 		/// <summary>
@@ -26,17 +26,36 @@ namespace LobStream.Tests
 		public static string Table(LobDataType lobDataType, params (int Id, byte[] Body)[] rows)
 		{
 			string table = "Docs" + Interlocked.Increment(ref _tables);
-			string bodyType = lobDataType == LobDataType.SqlServerBinaryFromImage ? "image" : "varbinary(max)";
-			using (SqlConnection connection = new SqlConnection(Server.ConnectionString))
+			string create = "create table " + table + " (id int, body " + (lobDataType == LobDataType.SqlServerBinaryFromVarBinary ? "varbinary(max)" : "image") + ")";
+			string insert = "insert into " + table + " (id, body) values (@id, @body)";
+			if (lobDataType == LobDataType.AccessBinaryFromImage)
 			{
-				connection.Open();
-				new SqlCommand("create table " + table + " (id int, body " + bodyType + ")", connection).ExecuteNonQuery();
-				foreach ((int id, byte[] body) in rows)
+				using (OleDbConnection connection = new OleDbConnection(ConnectionString(lobDataType)))
 				{
-					SqlCommand insert = new SqlCommand("insert into " + table + " (id, body) values (@id, @body)", connection);
-					insert.Parameters.Add("@id", SqlDbType.Int).Value = id;
-					insert.Parameters.Add("@body", SqlDbType.Image).Value = (object)body ?? DBNull.Value;
-					insert.ExecuteNonQuery();
+					connection.Open();
+					new OleDbCommand(create, connection).ExecuteNonQuery();
+					foreach ((int id, byte[] body) in rows)
+					{
+						OleDbCommand command = new OleDbCommand(insert, connection);
+						command.Parameters.Add("@id", OleDbType.VarWChar).Value = id;
+						command.Parameters.Add("@body", OleDbType.VarBinary).Value = (object)body ?? DBNull.Value;
+						command.ExecuteNonQuery();
+					}
+				}
+			}
+			else
+			{
+				using (SqlConnection connection = new SqlConnection(Server.ConnectionString))
+				{
+					connection.Open();
+					new SqlCommand(create, connection).ExecuteNonQuery();
+					foreach ((int id, byte[] body) in rows)
+					{
+						SqlCommand command = new SqlCommand(insert, connection);
+						command.Parameters.Add("@id", SqlDbType.Int).Value = id;
+						command.Parameters.Add("@body", SqlDbType.Image).Value = (object)body ?? DBNull.Value;
+						command.ExecuteNonQuery();
+					}
 				}
 			}
 

@@ -15,6 +15,7 @@ namespace LobStream.Tests
 		{
 			LobDataType.SqlServerBinaryFromImage,
 			LobDataType.SqlServerBinaryFromVarBinary,
+			LobDataType.AccessBinaryFromImage,
 		};
 
 		private static readonly byte[] Body = Databases.Bytes(20000, 1);
@@ -169,6 +170,7 @@ namespace LobStream.Tests
 
 		[Theory]
 		[InlineData(LobDataType.SqlServerBinaryFromVarBinary)]
+		[InlineData(LobDataType.AccessBinaryFromImage)]
 		public void ReadRefusesANonzeroOffset(LobDataType kind)
 		{
 			string table = Databases.Table(kind, (1, Body));
