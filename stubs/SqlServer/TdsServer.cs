@@ -266,8 +266,9 @@ namespace SqlServerStandIn
 					results = this._engine.Execute(sql, variables);
 				}
 			}
-			catch (InvalidOperationException e)
+			catch (Exception e)
 			{
+				// Any fault of the batch goes back to the client as an error, as on SQL Server.
 				return Error(e.Message);
 			}
 
