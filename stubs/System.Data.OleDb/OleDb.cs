@@ -34,7 +34,7 @@ namespace System.Data.OleDb
 	public class OleDbConnection: IDbConnection
 	{
 		private static readonly Dictionary<string, SqlEngine> Databases = new Dictionary<string, SqlEngine>(StringComparer.OrdinalIgnoreCase);
-		private ConnectionState _state = ConnectionState.Closed;
+		private SqlEngine _database;
 
 		public OleDbConnection(string connectionString)
 		{
@@ -47,7 +47,7 @@ namespace System.Data.OleDb
 		{
 			get
 			{
-				return this._state;
+				return this._database == null ? ConnectionState.Closed : ConnectionState.Open;
 			}
 		}
 
@@ -55,31 +55,34 @@ namespace System.Data.OleDb
 		{
 			get
 			{
-				if (this._state != ConnectionState.Open)
+				if (this._database == null)
 				{
 					throw new InvalidOperationException("The connection is not open.");
 				}
-				string dataSource = (string)new DbConnectionStringBuilder { ConnectionString = this.ConnectionString }["Data Source"];
-				lock (Databases)
-				{
-					if (!Databases.ContainsKey(dataSource))
-					{
-						Databases[dataSource] = new SqlEngine(true);
-					}
 
-					return Databases[dataSource];
-				}
+				return this._database;
 			}
 		}
 
+		/// <summary>
+		/// Finds the database that Data Source names, making it on first use.
+		/// </summary>
 		public void Open()
 		{
-			this._state = ConnectionState.Open;
+			string dataSource = (string)new DbConnectionStringBuilder { ConnectionString = this.ConnectionString }["Data Source"];
+			lock (Databases)
+			{
+				if (!Databases.ContainsKey(dataSource))
+				{
+					Databases[dataSource] = new SqlEngine(true);
+				}
+				this._database = Databases[dataSource];
+			}
 		}
 
 		public void Close()
 		{
-			this._state = ConnectionState.Closed;
+			this._database = null;
 		}
 
 		public void Dispose()
