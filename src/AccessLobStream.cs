@@ -93,12 +93,13 @@ namespace LobStream
 				bytesRead = count;
 				if (bytesRead > 0)
 				{	
-					OleDbDataReader reader = this.ReadData.ExecuteReader(CommandBehavior.SequentialAccess);
-					reader.Read();
-					// GetBytes returns 0 once Position is past the end, which ends the WriteTo and
-					// ReadFrom loops.
-					bytesRead = reader.GetBytes(0, this.Position, buffer, 0, (int)bytesRead);
-					reader.Close();
+					using (OleDbDataReader reader = this.ReadData.ExecuteReader(CommandBehavior.SequentialAccess))
+					{
+						reader.Read();
+						// GetBytes returns 0 once Position is past the end, which ends the WriteTo and
+						// ReadFrom loops.
+						bytesRead = reader.GetBytes(0, this.Position, buffer, 0, (int)bytesRead);
+					}
 				}
 				// Position moves by the bytes actually returned, not by the amount requested.
 				this.Position = this.Position + bytesRead;
@@ -130,6 +131,7 @@ namespace LobStream
 				this.WriteData.Parameters["@bytes"].Size = count;
 				this.WriteData.Parameters["@bytes"].Value = buffer;
 				this.WriteData.ExecuteNonQuery();
+				this._length = 0;
 				this.Position = this.Position + count;
 			}
 			catch (System.Data.OleDb.OleDbException e)

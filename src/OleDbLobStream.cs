@@ -13,7 +13,7 @@ namespace LobStream
 	{
 		private System.Data.OleDb.OleDbConnection _connection;
 		private System.Data.OleDb.OleDbCommand _validate;
-		private System.Int64 _length = 0;
+		protected System.Int64 _length = 0;
 
 		public override System.Data.IDbConnection Connection
 		{
@@ -58,7 +58,7 @@ namespace LobStream
 				if (_length == 0)
 				{
 					// The length is only known after reading the whole LOB, so it is
-					// read into memory once and the size of that copy is kept.
+					// read into memory once and the size of that copy is kept until the next Write.
 
 					long position = this.Position;
 					MemoryStream mstream = new MemoryStream();
@@ -76,12 +76,13 @@ namespace LobStream
 
 		public override void WriteTo(System.IO.Stream destination, bool closeWhenFinished, long bufferSize)
 		{
+			OleDbDataReader reader = null;
 			try  
 			{
 				byte[] buffer	= new byte[bufferSize];
 				this.Position	= 0;
 
-				OleDbDataReader reader = this.ReadData.ExecuteReader(CommandBehavior.SequentialAccess);
+				reader = this.ReadData.ExecuteReader(CommandBehavior.SequentialAccess);
 				reader.Read();
 
 				// offset and count are incremented by number of bytes read 
@@ -95,7 +96,6 @@ namespace LobStream
 					destination.Write(buffer, 0, (int)bytesRead);
 					this.Position = this.Position + bytesRead;
 				}
-				reader.Close();
 				destination.Flush();
 			} 
 			catch (System.Exception e) 
@@ -104,6 +104,8 @@ namespace LobStream
 			}
 			finally 
 			{
+				if (reader != null)
+					reader.Close();
 				if (closeWhenFinished) 
 					this.Close();
 			}

@@ -13,7 +13,7 @@ namespace LobStream
 	{
 		private System.Data.SqlClient.SqlConnection _connection;
 		private System.Data.SqlClient.SqlCommand _validate;
-		private System.Int64 _length = 0;
+		protected System.Int64 _length = 0;
 
 		public override System.Data.IDbConnection Connection
 		{
@@ -53,8 +53,7 @@ namespace LobStream
 			get
 			{
 				// Zero doubles as "not yet computed". An empty or NULL value is therefore queried
-				// again on each access, while a nonzero length is cached for the life of the
-				// stream.
+				// again on each access, while a nonzero length is cached until the next Write.
 				if (_length == 0)
 				{
 					string selectSql = "select @length = DATALENGTH({0}) from {1} where cast({2} as varchar(50)) = cast(@id as varchar(50))";
@@ -82,6 +81,7 @@ namespace LobStream
 
 		public override void WriteTo(System.IO.Stream destination, bool closeWhenFinished, long bufferSize)
 		{
+			SqlDataReader reader = null;
 			try  
 			{
 				byte[] buffer	= new byte[bufferSize];
@@ -89,7 +89,7 @@ namespace LobStream
 
 				// SequentialAccess streams the column instead of buffering the whole row. GetBytes
 				// then has to be called with increasing offsets, which Position supplies.
-				SqlDataReader reader = this.ReadData.ExecuteReader(CommandBehavior.SequentialAccess);
+				reader = this.ReadData.ExecuteReader(CommandBehavior.SequentialAccess);
 				reader.Read();
 
 				// offset and count are incremented by number of bytes read 
@@ -103,7 +103,6 @@ namespace LobStream
 					destination.Write(buffer, 0, (int)bytesRead);
 					this.Position = this.Position + bytesRead;
 				}
-				reader.Close();
 				destination.Flush();
 			} 
 			catch (System.Exception e) 
@@ -112,6 +111,8 @@ namespace LobStream
 			}
 			finally 
 			{
+				if (reader != null)
+					reader.Close();
 				if (closeWhenFinished) 
 					this.Close();
 			}

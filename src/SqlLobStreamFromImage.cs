@@ -142,7 +142,7 @@ namespace LobStream
 
 			// When no image stored 
 			//
-			if (this.TextPointer.Value == null) {return 0;}
+			if ((this.TextPointer.Value ?? System.DBNull.Value) == System.DBNull.Value) {return 0;}
 
 			bytesRead = count;
 			// Clamps the read to the remaining bytes. For example, with length 100, position 90
@@ -157,10 +157,11 @@ namespace LobStream
 				this.ReadDataChunk.Parameters["@pointer"].Value	= this.TextPointer.Value;
 				this.ReadDataChunk.Parameters["@offset"].Value	= position;
 				this.ReadDataChunk.Parameters["@size"].Value	= bytesRead;
-				SqlDataReader reader = this.ReadDataChunk.ExecuteReader(CommandBehavior.SingleResult);
-				reader.Read();
-				reader.GetBytes(0, 0, buffer, offset, bytesRead);
-				reader.Close();
+				using (SqlDataReader reader = this.ReadDataChunk.ExecuteReader(CommandBehavior.SingleResult))
+				{
+					reader.Read();
+					reader.GetBytes(0, 0, buffer, offset, bytesRead);
+				}
 			}
 			this.Position = this.Position + bytesRead;
 			return bytesRead;
@@ -186,6 +187,7 @@ namespace LobStream
 			this.WriteData.Parameters["@bytes"].Size = count;
 			this.WriteData.Parameters["@bytes"].Value = buffer;
 			this.WriteData.ExecuteNonQuery();
+			this._length = 0;
 			this.Position = this.Position + count;
 		}
 	}

@@ -128,10 +128,11 @@ namespace LobStream
 				// maps to start 1.
 				this.ReadDataChunk.Parameters["@start"].Value = position + 1;
 				this.ReadDataChunk.Parameters["@length"].Value = bytesRead;
-				SqlDataReader reader = this.ReadDataChunk.ExecuteReader(CommandBehavior.SingleResult);
-				reader.Read();
-				reader.GetBytes(0, 0, buffer, offset, bytesRead);
-				reader.Close();
+				using (SqlDataReader reader = this.ReadDataChunk.ExecuteReader(CommandBehavior.SingleResult))
+				{
+					reader.Read();
+					reader.GetBytes(0, 0, buffer, offset, bytesRead);
+				}
 			}
 			this.Position = this.Position + bytesRead;
 			return bytesRead;
@@ -154,6 +155,7 @@ namespace LobStream
 			WriteData.Parameters["@bytes"].Size = count;
 			WriteData.Parameters["@bytes"].Value = buffer;
 			this.WriteData.ExecuteNonQuery();
+			this._length = 0;
 			this.Position = this.Position + count;
 		}
 	}

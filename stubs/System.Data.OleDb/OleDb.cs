@@ -51,6 +51,11 @@ namespace System.Data.OleDb
 			}
 		}
 
+		/// <summary>
+		/// The open reader, if any: while it is open the connection runs no other command.
+		/// </summary>
+		internal OleDbDataReader Reader { get; set; }
+
 		internal SqlEngine Database
 		{
 			get
@@ -82,6 +87,7 @@ namespace System.Data.OleDb
 
 		public void Close()
 		{
+			this.Reader = null;
 			this._database = null;
 		}
 
@@ -118,8 +124,9 @@ namespace System.Data.OleDb
 		public OleDbDataReader ExecuteReader(CommandBehavior behavior)
 		{
 			List<ResultSet> results = this.Execute();
+			this._connection.Reader = new OleDbDataReader(results.Count > 0 ? results[0].Values : new List<object>(), this._connection);
 
-			return new OleDbDataReader(results.Count > 0 ? results[0].Values : new List<object>());
+			return this._connection.Reader;
 		}
 
 		public int ExecuteNonQuery()
@@ -139,6 +146,10 @@ namespace System.Data.OleDb
 		private List<ResultSet> Execute()
 		{
 			SqlEngine database = this._connection.Database;
+			if (this._connection.Reader != null)
+			{
+				throw new InvalidOperationException("There is already an open DataReader associated with this Connection which must be closed first.");
+			}
 			Dictionary<string, object> variables = this.Parameters.Items.ToDictionary(p => p.Name, p => p.EngineValue, StringComparer.OrdinalIgnoreCase);
 			try
 			{
@@ -228,14 +239,16 @@ namespace System.Data.OleDb
 	/// <summary>
 	/// Reads the rows of a one-column result.
 	/// </summary>
-	public class OleDbDataReader
+	public class OleDbDataReader: IDisposable
 	{
 		private readonly List<object> _values;
+		private readonly OleDbConnection _connection;
 		private int _row = -1;
 
-		internal OleDbDataReader(List<object> values)
+		internal OleDbDataReader(List<object> values, OleDbConnection connection)
 		{
 			this._values = values;
+			this._connection = connection;
 		}
 
 		public bool Read()
@@ -266,6 +279,12 @@ namespace System.Data.OleDb
 
 		public void Close()
 		{
+			this._connection.Reader = null;
+		}
+
+		public void Dispose()
+		{
+			this.Close();
 		}
 	}
 }

@@ -61,9 +61,13 @@ namespace LobStream.Tests
 		public void LengthIsTheStoredValuesLength(LobDataType kind)
 		{
 			string table = Databases.Table(kind, (1, Body));
+			byte[] shorter = Databases.Bytes(2500, 3);
 			using (LobStream stream = Databases.Open(kind, table, 1))
 			{
 				Assert.Equal(Body.Length, stream.Length);
+				stream.ReadFrom(new MemoryStream(shorter), true, 1000);
+				Assert.Equal(shorter.Length, stream.Length);
+				Assert.Equal(shorter, stream.ToByteArray());
 			}
 		}
 
@@ -136,6 +140,13 @@ namespace LobStream.Tests
 			string table = Databases.Table(kind, (1, Body));
 			Exception e = Assert.Throws<Exception>(() => Databases.Open(kind, table, 2).WriteTo(new MemoryStream()));
 			Assert.Equal("Write to stream operation failed.", e.Message);
+
+			// The failed copy leaves the connection free for the stream's next command.
+			using (LobStream stream = Databases.Open(kind, table, 2))
+			{
+				Assert.Throws<Exception>(() => stream.WriteTo(new MemoryStream(), false, 1000));
+				Assert.False(stream.IsValid);
+			}
 		}
 
 		[Theory]
