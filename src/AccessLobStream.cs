@@ -48,7 +48,7 @@ namespace LobStream
 					{						
 						writeSql = string.Format("update {0} set {1} = @bytes where cstr({2}) = cstr(@id)", this.TableName, this.LobColumn, this.KeyColumn);
 						_insertData = new System.Data.OleDb.OleDbCommand(writeSql, (OleDbConnection) this.Connection);
-						OleDbParameter oleDbParmBytes = _insertData.Parameters.Add("@bytes", OleDbType.VarBinary); 
+						_insertData.Parameters.Add("@bytes", OleDbType.VarBinary);
 						_insertData.Parameters.Add("@id", OleDbType.VarWChar).Value = this.LobID ?? string.Empty;
 					}
 
@@ -63,7 +63,7 @@ namespace LobStream
 						// stored value through the engine again.
 						writeSql = string.Format("update {0} set {1} = ({1} & @bytes) where cstr({2}) = cstr(@id)", this.TableName, this.LobColumn, this.KeyColumn);
 						_appendData = new System.Data.OleDb.OleDbCommand(writeSql, (OleDbConnection) this.Connection);
-						OleDbParameter oleDbParmBytes = _appendData.Parameters.Add("@bytes", OleDbType.VarBinary); 
+						_appendData.Parameters.Add("@bytes", OleDbType.VarBinary);
 						_appendData.Parameters.Add("@id", OleDbType.VarWChar).Value = this.LobID ?? string.Empty;
 					}
 

@@ -47,9 +47,9 @@ namespace LobStream
 					// Each call reads only the slice asked for.
 					string readChunkSql = string.Format("READTEXT [{0}].[{1}] @pointer @offset @size", this.TableName, this.LobColumn);
 					_readDataChunk = new System.Data.SqlClient.SqlCommand(readChunkSql, (SqlConnection) this.Connection);
-					SqlParameter sqlParmPointer = _readDataChunk.Parameters.Add("@pointer", SqlDbType.VarBinary, 16); 
-					SqlParameter sqlParmOffset = _readDataChunk.Parameters.Add("@offset", SqlDbType.Int); 
-					SqlParameter sqlParmSize = _readDataChunk.Parameters.Add("@size", SqlDbType.Int);
+					_readDataChunk.Parameters.Add("@pointer", SqlDbType.VarBinary, 16);
+					_readDataChunk.Parameters.Add("@offset", SqlDbType.Int);
+					_readDataChunk.Parameters.Add("@size", SqlDbType.Int);
 				}
 
 				return _readDataChunk;
@@ -80,8 +80,8 @@ namespace LobStream
 						writeSql = writeSql.Replace("[[", "[");
 						writeSql = writeSql.Replace("]]", "]");
 						_insertData = new System.Data.SqlClient.SqlCommand(writeSql, (SqlConnection) this.Connection);
-						SqlParameter sqlParmPointer = _insertData.Parameters.Add("@pointer", SqlDbType.VarBinary, 16); 
-						SqlParameter sqlParmBytes = _insertData.Parameters.Add("@bytes", SqlDbType.Image); 
+						_insertData.Parameters.Add("@pointer", SqlDbType.VarBinary, 16);
+						_insertData.Parameters.Add("@bytes", SqlDbType.Image);
 					}
 
 					return _insertData;
@@ -94,8 +94,8 @@ namespace LobStream
 						writeSql = writeSql.Replace("[[", "[");
 						writeSql = writeSql.Replace("]]", "]");
 						_appendData = new System.Data.SqlClient.SqlCommand(writeSql, (SqlConnection) this.Connection);
-						SqlParameter sqlParmPointer = _appendData.Parameters.Add("@pointer", SqlDbType.VarBinary, 16);
-						SqlParameter sqlParmBytes = _appendData.Parameters.Add("@bytes", SqlDbType.Image); 
+						_appendData.Parameters.Add("@pointer", SqlDbType.VarBinary, 16);
+						_appendData.Parameters.Add("@bytes", SqlDbType.Image);
 					}
 
 					return _appendData;

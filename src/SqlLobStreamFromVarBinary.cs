@@ -46,8 +46,8 @@ namespace LobStream
 					string readChunkSql = "select substring({1}, @start, @length) from {0} where cast({2} as varchar(50)) = cast(@id as varchar(50))";
 					readChunkSql = string.Format(readChunkSql, this.TableName, this.LobColumn, this.KeyColumn);
 					_readDataChunk = new System.Data.SqlClient.SqlCommand(readChunkSql, (SqlConnection) this.Connection);
-					SqlParameter sqlParmStart	= _readDataChunk.Parameters.Add("@start", SqlDbType.BigInt); 
-					SqlParameter sqlParmLength	= _readDataChunk.Parameters.Add("@length", SqlDbType.BigInt);
+					_readDataChunk.Parameters.Add("@start", SqlDbType.BigInt);
+					_readDataChunk.Parameters.Add("@length", SqlDbType.BigInt);
 					_readDataChunk.Parameters.Add("@id", SqlDbType.VarChar, 50).Value = this.LobID ?? string.Empty;
 				}
 
@@ -75,7 +75,7 @@ namespace LobStream
 						// earlier longer value.
 						writeSql = string.Format("update {0} set {1} = @bytes where cast({2} as varchar(50)) = cast(@id as varchar(50))", this.TableName, this.LobColumn, this.KeyColumn);
 						_insertData = new System.Data.SqlClient.SqlCommand(writeSql, (SqlConnection) this.Connection);
-						SqlParameter sqlParmBytes = _insertData.Parameters.Add("@bytes", SqlDbType.Image); 
+						_insertData.Parameters.Add("@bytes", SqlDbType.Image);
 						_insertData.Parameters.Add("@id", SqlDbType.VarChar, 50).Value = this.LobID ?? string.Empty;
 					}
 
@@ -89,7 +89,7 @@ namespace LobStream
 						// fails on a NULL column, so the first write must start at position 0.
 						writeSql = string.Format("update {0} set {1} .write(@bytes, null, null) where cast({2} as varchar(50)) = cast(@id as varchar(50))", this.TableName, this.LobColumn, this.KeyColumn);
 						_appendData = new System.Data.SqlClient.SqlCommand(writeSql, (SqlConnection) this.Connection);
-						SqlParameter sqlParmBytes = _appendData.Parameters.Add("@bytes", SqlDbType.Image); 
+						_appendData.Parameters.Add("@bytes", SqlDbType.Image);
 						_appendData.Parameters.Add("@id", SqlDbType.VarChar, 50).Value = this.LobID ?? string.Empty;
 					}
 
