@@ -313,21 +313,21 @@ namespace LobStream
 
 		public virtual void ReadFrom(byte[] source)
 		{
-			System.IO.BinaryWriter s	= new System.IO.BinaryWriter(this);
-			s.BaseStream.Position		= 0;
-			s.Write(source);
-			s.Flush();
-			s.Close();
+			System.IO.BinaryWriter writer	= new System.IO.BinaryWriter(this);
+			writer.BaseStream.Position		= 0;
+			writer.Write(source);
+			writer.Flush();
+			writer.Close();
 		}
 
 		public virtual byte[] ToByteArray()
 		{
-			System.IO.BinaryReader s	= new System.IO.BinaryReader(this);
-			s.BaseStream.Position		= 0;
+			System.IO.BinaryReader reader	= new System.IO.BinaryReader(this);
+			reader.BaseStream.Position		= 0;
 			// The cast limits the result to int range, so a value over 2 GB cannot be read into
 			// one array.
-			byte[] byteArray			= s.ReadBytes((int)this.Length);
-			s.Close();
+			byte[] byteArray			= reader.ReadBytes((int)this.Length);
+			reader.Close();
 
 			return byteArray;
 		}
@@ -338,10 +338,10 @@ namespace LobStream
 		/// </summary>
 		public virtual void WriteTo([In, Out] byte[] bytes) 
 		{
-			byte[] _bytes = this.ToByteArray();
-			for (int i = 0; i < _bytes.Length; i++)
+			byte[] storedBytes = this.ToByteArray();
+			for (int i = 0; i < storedBytes.Length; i++)
 			{
-				bytes[i] = _bytes[i];
+				bytes[i] = storedBytes[i];
 			}
 		}
 	}
